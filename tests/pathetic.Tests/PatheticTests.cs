@@ -28,6 +28,14 @@ namespace IxsaRex.pathetic
 			return (T)form.Controls[name];
 		}
 
+		// Sets the text box as a user types it; returns the list's rows.
+		static List<ListViewItem> Rows(PathEticMainForm form, string text)
+		{
+			Find<TextBox>(form, "textBox1").Text = text;
+			var list = Find<FastDataListView>(form, "fastDataListView1");
+			return Enumerable.Range(0, list.VirtualListSize).Select(i => list.Items[i]).ToList();
+		}
+
 		static object Call(object target, string method, params object[] args)
 		{
 			return target.GetType().GetMethods(BindingFlags.NonPublic | BindingFlags.Instance)
@@ -70,14 +78,6 @@ namespace IxsaRex.pathetic
 			Assert.False((bool)form.GetType().GetField("changed",
 				BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form));
 			form.Dispose();
-		}
-
-		// Sets the text box as a user types it; returns the list's rows.
-		static List<ListViewItem> Rows(PathEticMainForm form, string text)
-		{
-			Find<TextBox>(form, "textBox1").Text = text;
-			var list = Find<FastDataListView>(form, "fastDataListView1");
-			return Enumerable.Range(0, list.VirtualListSize).Select(i => list.Items[i]).ToList();
 		}
 
 		[Fact]
@@ -133,12 +133,15 @@ namespace IxsaRex.pathetic
 		public void CtrlWAsksToSaveAndLogs()
 		{
 			var log = Path.Combine(Tmp, "pathetic.log");
+			var before = File.Exists(log) ? File.ReadAllLines(log).Length : 0;
 			var form = Open();
 			Rows(form, Tmp);
 			var asked = Answering("update", () => Call(form, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.W)));
 			Assert.Contains("Do you want to update the PATH variable?", asked);
 			Assert.True(form.IsDisposed);
-			Assert.Matches(@"^\[.+ .+\] PATH=", File.ReadAllLines(log).Last());
+			var lines = File.ReadAllLines(log);
+			Assert.Equal(before + 1, lines.Length);
+			Assert.Matches(@"^\[.+ .+\] PATH=", lines.Last());
 		}
 
 		[Fact]
