@@ -200,10 +200,11 @@ namespace IxsaRex.pathetic
 		
 		private void PathEticMainForm_FormClosing(object sender, FormClosingEventArgs e)
 		{
-			AskIfShouldSave();
+			// A failed save keeps the window open with the edits.
+			e.Cancel = !AskIfShouldSave();
 		}
 
-		private void AskIfShouldSave()
+		private bool AskIfShouldSave()
 		{
 			// Asks only when something was edited and the variable name is not blank.
 			if (changed && ValidUserVariable())
@@ -213,9 +214,10 @@ namespace IxsaRex.pathetic
 					MessageBoxButtons.YesNo);
 				if (result == System.Windows.Forms.DialogResult.Yes)
 				{
-					TrySetUserPath(textBox1.Text);
+					return TrySetUserPath(textBox1.Text);
 				}
 			}
+			return true;
 		}
 
 		private bool ValidUserVariable()
@@ -223,7 +225,7 @@ namespace IxsaRex.pathetic
 			return textBox2.Text.Trim().Length > 0;
 		}
 
-		private void TrySetUserPath(string p)
+		private bool TrySetUserPath(string p)
 		{
 			var varName = textBox2.Text.Trim();
 
@@ -246,9 +248,11 @@ namespace IxsaRex.pathetic
 						TryGetUserPath(),
 						"\r\n")
 					, System.Text.Encoding.Default);
-				
+				return true;
 			}
-			catch{
+			catch (Exception ex){
+				MessageBox.Show(ex.Message, "Error");
+				return false;
 			}
 		}
 
