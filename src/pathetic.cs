@@ -27,8 +27,7 @@ namespace IxsaRex.pathetic
 			// Each entry gets a trailing ";" and TrimEnd then strips every trailing semicolon, so
 			// trailing blank entries are dropped: entries "a", "b", "" give "a;b;;" and then
 			// "a;b".
-			var result = string.Concat(Entries.Select(x => x.Path + ";").ToArray()).TrimEnd(';');
-			return result;
+			return string.Concat(Entries.Select(x => x.Path + ";").ToArray()).TrimEnd(';');
 		}
 
 		public class Entry
@@ -64,8 +63,7 @@ namespace IxsaRex.pathetic
 			Entries.Clear();
 			// Splitting keeps empty pieces, so "" gives one blank entry and "a;;b" gives three,
 			// the middle one blank.
-			var list = p.Split(';');
-			FillFrom(list.Select(x => x.Trim()));
+			FillFrom(p.Split(';').Select(x => x.Trim()));
 		}
 	}
 
